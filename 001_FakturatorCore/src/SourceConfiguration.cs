@@ -1,0 +1,47 @@
+using System;
+using System.Text.Json.Serialization;
+
+namespace Fakturator.Core
+{
+    /// <summary>
+    /// Base for every source's settings. CIds is excluded from JSON, so it must be filled after
+    /// loading.
+    /// </summary>
+    public class SourceSettings
+    {
+        [JsonIgnore]
+        public Core.SettingsModels.NipDictionary CIds { get; set; } = new();
+    }
+
+    public abstract class SourceConfiguration<T> : ISourceConfiguration<T> where T : SourceSettings
+    {
+        /// <summary>
+        /// Required, so deserialisation and initialisers must supply it.
+        /// </summary>
+        public required abstract T Settings { get; set; }
+
+        public required string Name { get; set; }
+
+        /// <summary>
+        /// Exposes the typed settings through the non-generic interface.
+        /// </summary>
+        SourceSettings ISourceConfiguration.Settings => (SourceSettings)Settings;
+
+        public required ReaderType Type { get; set; }
+        public string LastCleanRun { get; set; }
+
+        [JsonIgnore]
+        public DateTime LastPerformance { get { return DateTime.TryParse(this.LastCleanRun, out DateTime r) ? r : DateTime.Now - TimeSpan.FromDays(1); } 
+            set
+            { 
+                // Stored as day.month.year with 24-hour time and read back with DateTime.TryParse.
+                this.LastCleanRun = value.ToString("dd.MM.yyyy HH:mm:ss"); 
+            }
+        }
+    }
+
+    public class SourceConfigurationBlueprint : SourceConfiguration<SourceSettings>
+    {
+        public required override SourceSettings Settings { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using Fakturator.Core;
+using Microsoft.Extensions.Logging;
+
+namespace Fakturator.Synology;
+
+public class SynologySource : InvoiceSourceBase
+{
+    public static IInvoiceSource Create(ISourceConfiguration configuration, Action onSuccess, ILogger logger)
+    {
+        return new SynologySource
+        {
+            Configuration = configuration,
+            OnSuccess = onSuccess,
+            Service = new SynologyService((configuration.Settings as SynologySettings)!, logger),
+            Logger = logger,
+        };
+    }
+}
