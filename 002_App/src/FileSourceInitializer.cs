@@ -16,9 +16,9 @@ public static class FileSourceInitializer
         var registry = new InvoiceSourceRegistry();
         // Each reader type maps to a factory; configurations whose type has no registration depend
         // on how registry.Create handles them.
-        registry.Register(ReaderType.Drive, GoogleDriveSource.Create);
+        registry.Register(ReaderType.GoogleDrive, GoogleDriveSource.Create);
         registry.Register(ReaderType.Mail, MailSource.Create);
-        registry.Register(ReaderType.SynologyNas, SynologySource.Create);
+        registry.Register(ReaderType.SynologyDrive, SynologySource.Create);
         registry.Register(ReaderType.CommonDrive, CommonDriveSource.Create);
 
         var sourceConfigurations = configManager.LoadSources();

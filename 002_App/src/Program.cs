@@ -86,7 +86,7 @@ public class Fakturator
             return false;
         }
 
-        var configManager = new ConfigFileManager(appDirectory, cultureInfo, logger);
+        var configManager = new ConfigFileManager(appDirectory, cultureInfo, logger) { SourcesFileName = settings.SourcesFileName };
         var nipRepository = new NipRepository(configManager.NipBindingPath);
 
         switch (runningMode)
@@ -130,20 +130,22 @@ public class Fakturator
 
     private static async Task UploadInvoices(ConfigFileManager configManager, ApplicationSettings settings, DateTime? fromDate, ILogger logger, NipRepository nipRepository)
     {
-        var saldeoService = new SaldeoService(settings.SaldeoAdapterApiKey, configManager.SaldeoAuthenticationData, logger);
+        var saldeoClient = await SaldeoClient.Initialize(configManager.SaldeoAuthenticationData, logger);
 
-        // Dictionaries are built before processing so files can be matched by NIP to service IDs.
-        await saldeoService.CreateDictionaries(nipRepository.GetNipToSaldeoIdMap());
+        // The NIP file is checked against the company list before processing so files can be
+        // matched by NIP to companies.
+        new SaldeoNipValidator(saldeoClient, nipRepository).ValidateNips();
+        var saldeoService = new SaldeoService(nipRepository, saldeoClient, logger);
 
         var date = fromDate ?? DateTime.Now;
-        // Folder layout is year\MM - month name\dd, with the month name taken from the current
+        // Folder layout is year/MM - month name/dd, with the month name taken from the current
         // culture, which must match the path ImportInvoices builds.
-        var inputDirectory = Path.Combine(settings.DestinationDirectory, @$"{date.Year}\{date.Month:D2} - {date:MMMM}\{date.Day:D2}");
+        var inputDirectory = Path.Combine(settings.DestinationDirectory, date.Year.ToString(),
+            $"{date.Month:D2} - {date:MMMM}", $"{date.Day:D2}");
         var inputDirectoryFinished = Path.Combine(inputDirectory, "gotowe");
         var errorDirectory = Path.Combine(settings.DestinationDirectory, "NIEPRZETWORZONE");
 
-        // The same finished directory is passed for two parameters.
-        await saldeoService.ProcessFiles(inputDirectory, errorDirectory, inputDirectoryFinished, inputDirectoryFinished, nipRepository);
+        await new InvoiceProcessor(logger, saldeoService, inputDirectory, inputDirectoryFinished, errorDirectory, nipRepository).ProcessInvoices();
     }
 
     private static async Task<bool> ImportInvoices(RunningMode runningMode, DateTime? fromDate, DateTime? toDate, ConfigFileManager configManager, ILogger logger, ApplicationSettings settings)

@@ -1,4 +1,5 @@
 using Fakturator.Core;
+using Fakturator.Core.SettingsModels;
 using Microsoft.Extensions.Logging;
 
 namespace Fakturator.Synology;

@@ -45,6 +45,10 @@ namespace Fakturator.Core.SettingsModels
         /// No default; null when absent from JSON.
         /// </summary>
         public List<string> folderIds { get; set; }
+        /// <summary>
+        /// Root of the Drive API; null means Google's own.
+        /// </summary>
+        public string driveApiRoot { get; set; }
 
         /// <summary>
         /// A field, so System.Text.Json neither reads nor writes it by default.
