@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace Fakturator.Tests;
@@ -68,6 +70,15 @@ public sealed class ProgramRun : IDisposable
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return output + error.Result;
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static string FindBuiltProgram()
