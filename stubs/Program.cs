@@ -7,8 +7,13 @@ switch (args.ElementAtOrDefault(0))
         var synology = new SynologyStub(int.Parse(args[1]), args[2], args[3], args[4]);
         foreach (var folder in synology.Folders()) Console.WriteLine($"folder id {folder}");
         break;
+    case "saldeo" when args.Length >= 6:
+        _ = new SaldeoStub(int.Parse(args[1]), args[2], args[3],
+            args[5..].Select(company => company.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]), args[4]);
+        break;
     default:
         Console.WriteLine("usage: synology PORT FOLDER USER PASSWORD");
+        Console.WriteLine("       saldeo PORT USER TOKEN FOLDER PROGRAM_ID=VAT_NUMBER...");
         return 1;
 }
 Console.WriteLine($"listening on 127.0.0.1:{args[1]}");

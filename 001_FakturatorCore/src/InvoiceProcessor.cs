@@ -30,10 +30,10 @@ public class InvoiceProcessor
     {
         Helpers.EnsureDirectoryExists(failedDirectory);
         Helpers.EnsureDirectoryExists(targetPath);
-        // The search is recursive, so files in subdirectories are processed too, and directory
-        // entries are handed to the adapter as well.
+        // The search is recursive, so files in subdirectories are processed too; directory
+        // entries are not handed to the adapter.
         var filesToProcess = new DirectoryInfo(storagePath)
-            .EnumerateFileSystemInfos("*.*", SearchOption.AllDirectories).ToList();
+            .EnumerateFiles("*.*", SearchOption.AllDirectories).ToList();
 
         var nips = nipRepository.Load().ToList();
 
