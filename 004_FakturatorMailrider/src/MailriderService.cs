@@ -38,7 +38,7 @@ public class MailriderService(MailriderSettings Settings, ILogger logger) : Invo
         {
             client.Authenticate(settings.userName, settings.password);
         }
-        catch (System.Security.Authentication.AuthenticationException)
+        catch (MailKit.Security.AuthenticationException)
         {
             _logger.LogError("Authentication failed. Check username and password.");
             return false;
