@@ -11,9 +11,14 @@ switch (args.ElementAtOrDefault(0))
         _ = new SaldeoStub(int.Parse(args[1]), args[2], args[3],
             args[5..].Select(company => company.Split('=')).ToDictionary(pair => pair[0], pair => pair[1]), args[4]);
         break;
+    case "smtp" when args.Length == 5:
+        var smtp = new SmtpStub(int.Parse(args[1]), args[2], args[3], args[4]);
+        Console.WriteLine($"certificate in {smtp.CertificateFile}");
+        break;
     default:
         Console.WriteLine("usage: synology PORT FOLDER USER PASSWORD");
         Console.WriteLine("       saldeo PORT USER TOKEN FOLDER PROGRAM_ID=VAT_NUMBER...");
+        Console.WriteLine("       smtp PORT USER PASSWORD FOLDER");
         return 1;
 }
 Console.WriteLine($"listening on 127.0.0.1:{args[1]}");

@@ -16,6 +16,7 @@ public sealed class ProgramRun : IDisposable
     public readonly string Root = Directory.CreateTempSubdirectory("fakturator").FullName;
     public string AppDir => Path.Combine(Root, "app");
     public string Destination => Path.Combine(Root, "faktury");
+    public readonly Dictionary<string, string> Environment = [];
 
     public ProgramRun(object mailerSettings = null)
     {
@@ -65,6 +66,7 @@ public sealed class ProgramRun : IDisposable
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = AppDir, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppDir, "Fakturator.dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
+        foreach (var (name, value) in Environment) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
