@@ -15,10 +15,14 @@ switch (args.ElementAtOrDefault(0))
         var smtp = new SmtpStub(int.Parse(args[1]), args[2], args[3], args[4]);
         Console.WriteLine($"certificate in {smtp.CertificateFile}");
         break;
+    case "gdrive" when args.Length == 6:
+        _ = new GoogleDriveStub(int.Parse(args[1]), args[2], args[3], args[4], args[5]);
+        break;
     default:
         Console.WriteLine("usage: synology PORT FOLDER USER PASSWORD");
         Console.WriteLine("       saldeo PORT USER TOKEN FOLDER PROGRAM_ID=VAT_NUMBER...");
         Console.WriteLine("       smtp PORT USER PASSWORD FOLDER");
+        Console.WriteLine("       gdrive PORT FOLDER CLIENT_ID CLIENT_SECRET REFRESH_TOKEN");
         return 1;
 }
 Console.WriteLine($"listening on 127.0.0.1:{args[1]}");
