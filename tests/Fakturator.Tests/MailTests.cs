@@ -1,4 +1,3 @@
-using Fakturator.Core;
 using Fakturator.Core.SettingsModels;
 using Fakturator.Mailrider;
 using MailKit;
