@@ -11,5 +11,6 @@ chmod 755 "$dir"
 mkdir "$dir/mail" && chown nobody:nogroup "$dir/mail"
 echo "faktury:{PLAIN}tajne" > "$dir/passwd"
 sed -e "s#@DIR@#$dir#g" -e "s#@PORT@#$port#g" "$(dirname "$0")/dovecot.conf" > "$dir/dovecot.conf"
-dovecot -c "$dir/dovecot.conf"
+# Detached from the caller's output, so that no pipe waits on the daemon.
+dovecot -c "$dir/dovecot.conf" </dev/null >/dev/null 2>&1
 echo "dovecot on 127.0.0.1:$port, config and mail in $dir"
