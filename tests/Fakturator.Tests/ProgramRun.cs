@@ -18,7 +18,7 @@ public sealed class ProgramRun : IDisposable
     public string Destination => Path.Combine(Root, "faktury");
     public readonly Dictionary<string, string> Environment = [];
 
-    public ProgramRun(object mailerSettings = null)
+    public ProgramRun()
     {
         foreach (var file in Directory.EnumerateFiles(Built, "*", SearchOption.AllDirectories))
         {
@@ -27,8 +27,11 @@ public sealed class ProgramRun : IDisposable
             File.Copy(file, copy);
         }
         Directory.CreateDirectory(Destination);
-        Write("appsettings.json", new { DestinationDirectory = Destination, MailerSettings = mailerSettings ?? new { } });
+        WriteSettings(new { });
     }
+
+    public void WriteSettings(object mailerSettings) =>
+        Write("appsettings.json", new { DestinationDirectory = Destination, MailerSettings = mailerSettings });
 
     /// <summary>The day folder that ImportInvoices and UploadInvoices use for the given date.</summary>
     public string DayFolder(DateTime date) => Path.Combine(Destination, date.Year.ToString(),

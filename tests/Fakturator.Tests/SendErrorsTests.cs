@@ -13,7 +13,8 @@ public class SendErrorsTests
     {
         var port = ProgramRun.FreePort();
         object Mailer(string password) => new { host = "localhost", port, userName = "fakturator", password, from = "fakturator@biuro.pl", to = "szef@biuro.pl" };
-        using var app = new ProgramRun(Mailer("tajne"));
+        using var app = new ProgramRun();
+        app.WriteSettings(Mailer("tajne"));
         var inbox = Path.Combine(app.Root, "poczta");
         using var stub = new SmtpStub(port, "fakturator", "tajne", inbox);
         app.Environment["SSL_CERT_FILE"] = stub.CertificateFile;
@@ -26,9 +27,9 @@ public class SendErrorsTests
             (mail.From.Mailboxes.Single().Address, mail.To.Mailboxes.Single().Address, mail.Subject));
         Assert.Equal(["NIPy nieuzupełnione dla:", "Skaner   -   $", "NIPy nierozpoznane:", "9999999999"], mail.TextBody.TrimEnd().Split(System.Environment.NewLine));
 
-        app.Write("appsettings.json", new { DestinationDirectory = app.Destination, MailerSettings = Mailer("zle") });
+        app.WriteSettings(Mailer("zle"));
         Assert.Contains("MailKit.Security.AuthenticationException", app.Run("SendErrors"));
-        app.Write("appsettings.json", new { DestinationDirectory = app.Destination, MailerSettings = Mailer("tajne") });
+        app.WriteSettings(Mailer("tajne"));
         app.Write("nips.csv", "Dysk,folder1,1234567890,\n");
         app.Run("SendErrors");
         Assert.Single(Directory.GetFiles(inbox, "*.eml"));
