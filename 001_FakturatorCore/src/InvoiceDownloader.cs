@@ -105,7 +105,7 @@ public class InvoiceDownloader
         // ending in them.
         safeFile = safeFile.Normalize(NormalizationForm.FormC).TrimEnd(' ', '.').TrimStart(' ', '.');
         // Lower-casing the extension makes ".PDF" and ".pdf" save to the same name.
-        safeFile = Path.ChangeExtension(safeFile, Path.GetExtension(safeFile).ToLowerInvariant());
+        safeFile = Path.GetFileNameWithoutExtension(safeFile) + Path.GetExtension(safeFile).ToLowerInvariant();
 
         var outputPath = new string(Path.Combine(destinationDirectory, safeFile).Where(c => !invalidPathChars.Contains(c) && !char.IsControl(c)).ToArray());
         outputPath = outputPath.Normalize(NormalizationForm.FormC);
