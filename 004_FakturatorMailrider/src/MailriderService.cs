@@ -83,7 +83,8 @@ public class MailriderService(MailriderSettings Settings, ILogger logger) : Invo
                     searchQuery = settings.toBlackList.Aggregate(searchQuery, (current, baddie) => current.And(SearchQuery.Not(SearchQuery.ToContains(baddie))));
 
                 // Each allow entry is joined with Or onto the whole query built so far, so a
-                // matching sender is included even when outside the date range or on a block list.
+                // matching sender is included even when on a block list; the dates are checked
+                // again below.
                 if (settings.fromWhiteList.Count > 0)
 
                     searchQuery = settings.fromWhiteList.Aggregate(searchQuery, (current, goodie) => current.Or(SearchQuery.FromContains(goodie)));
@@ -102,17 +103,18 @@ public class MailriderService(MailriderSettings Settings, ILogger logger) : Invo
                     // rather than a mailbox.
                     var uniqueId = ((MailboxAddress)message.From.First()).Address;
 
-                    // Skips messages dated before fromDate, and messages whose subject contains no
-                    // subjectFilter entry unless the sender is in stubbornDummies; a null subject
-                    // passes.
-                    if (fromDate > message.Date.LocalDateTime || (message.Subject != null && !settings.stubbornDummies.Contains(uniqueId) && !settings.subjectFilter.Select(x => message.Subject.Contains(x, StringComparison.CurrentCultureIgnoreCase)).Contains(true)))
+                    // Skips messages dated before fromDate or from endDate on, and messages whose
+                    // subject contains no subjectFilter entry unless the sender is in stubbornDummies;
+                    // a null subject passes.
+                    if (fromDate > message.Date.LocalDateTime || endDate <= message.Date.LocalDateTime || (message.Subject != null && !settings.stubbornDummies.Contains(uniqueId) && !settings.subjectFilter.Select(x => message.Subject.Contains(x, StringComparison.CurrentCultureIgnoreCase)).Contains(true)))
                         continue;
 
                     foreach (var attachment in message.Attachments)
                     {
                         if (attachment is MimePart part && (part.ContentDisposition?.IsAttachment == true && (part.ContentType.MediaType == "image" || part.ContentType.MimeType == "application/pdf")))
                         {
-                            var fileName = string.Concat(part.FileName.Split(Path.GetInvalidFileNameChars()));
+                            // An attachment without a file name is kept under the UID alone.
+                            var fileName = string.Concat((part.FileName ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
                             // Prefixing the UID keeps names unique across messages that share a
                             // file name, e.g. 42_invoice.pdf.
                             var attachmentName = string.Join('_', uid, fileName);

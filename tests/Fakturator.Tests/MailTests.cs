@@ -47,7 +47,10 @@ public class MailTests
     [Fact]
     public async Task ImportsAttachmentsOfMatchingMessages()
     {
+        var unnamed = Message("jan@firma.pl", "Faktura bez nazwy", "x.pdf");
+        ((MimePart)unnamed.Attachments.Single()).FileName = null;
         var (folder, uids) = await Mailbox(
+            unnamed,
             Message("jan@firma.pl", "Faktura 12/2026", "fv.pdf"),
             Message("anna@sklep.pl", "FAKTURA za grudzień", "logo.png", inline: true),
             Message("obcy@inny.pl", "Oferta", "oferta.pdf"),
@@ -61,8 +64,8 @@ public class MailTests
         app.Write("sources.json", new[] { new { name = "Poczta", type = "Mail", settings = Settings(folder) } });
         app.Run();
 
-        Assert.Equal([$"Poczta--anna@sklep.pl--{uids[1]}_logo.png", $"Poczta--jan@firma.pl--{uids[0]}_fv.pdf",
-            $"Poczta--staly@dostawca.pl--{uids[3]}_rachunek.pdf"], ProgramRun.Names(app.Zebrane));
+        Assert.Equal([$"Poczta--anna@sklep.pl--{uids[2]}_logo.png", $"Poczta--jan@firma.pl--{uids[0]}_", $"Poczta--jan@firma.pl--{uids[1]}_fv.pdf",
+            $"Poczta--staly@dostawca.pl--{uids[4]}_rachunek.pdf"], ProgramRun.Names(app.Zebrane));
         Assert.Contains("lastCleanRun", app.Read("sources.json"));
     }
 
