@@ -31,9 +31,10 @@ public class InvoiceProcessor
         Helpers.EnsureDirectoryExists(failedDirectory);
         Helpers.EnsureDirectoryExists(targetPath);
         // The search is recursive, so files in subdirectories are processed too; directory
-        // entries are not handed to the adapter.
+        // entries and files already moved to the target directory are not handed to the adapter.
         var filesToProcess = new DirectoryInfo(storagePath)
-            .EnumerateFiles("*.*", SearchOption.AllDirectories).ToList();
+            .EnumerateFiles("*.*", SearchOption.AllDirectories)
+            .Where(f => f.DirectoryName != Path.GetFullPath(targetPath)).ToList();
 
         var nips = nipRepository.Load().ToList();
 
@@ -56,9 +57,10 @@ public class InvoiceProcessor
             try
             {
                 // When the failed directory is the storage folder, a file that fails again is
-                // already where it would be moved, so it is left in place.
+                // already where it would be moved, so it is left in place. A file of the same name
+                // there is replaced, as InvoiceDownloader replaces one on saving.
                 if (file.FullName != newPath)
-                    File.Move(file.FullName, newPath);
+                    File.Move(file.FullName, newPath, true);
                 else
                     Logger.LogDebug("Plik kolejny raz nie został przetworzony {FileName}", file.Name);
             }

@@ -31,12 +31,22 @@ public class SaldeoTests
         Assert.Equal(["A--$--x.pdf", "B--$--w.pdf"], ProgramRun.Names(app.Zebrane));
 
         app.Write("targets.json", Target("sekret"));
+        var failed = Path.Combine(app.Destination, "NIEPRZETWORZONE");
+        File.WriteAllText(Path.Combine(failed, "B--$--w.pdf"), "earlier");
         app.Run("UploadInvoices");
 
-        Assert.Equal("one", File.ReadAllText(Path.Combine(received, "101", DateTime.Now.Year.ToString(), DateTime.Now.Month.ToString(), "A--$--x.pdf")));
+        var uploaded = Path.Combine(received, "101", DateTime.Now.Year.ToString(), DateTime.Now.Month.ToString(), "A--$--x.pdf");
+        Assert.Equal("one", File.ReadAllText(uploaded));
         Assert.Equal(["A--$--x.pdf"], ProgramRun.Names(Path.Combine(app.DayFolder(DateTime.Now), "gotowe")));
-        Assert.Equal(["B--$--w.pdf"], ProgramRun.Names(Path.Combine(app.Destination, "NIEPRZETWORZONE")));
+        Assert.Equal(["B--$--w.pdf"], ProgramRun.Names(failed));
+        Assert.Equal("two", File.ReadAllText(Path.Combine(failed, "B--$--w.pdf")));
+        Assert.Empty(ProgramRun.Names(app.Zebrane));
         Assert.Equal(["A,$,1234567890,", "X,$,9999999999,Nierozpoznany", "B,$,,Brak"], File.ReadAllLines(Path.Combine(app.AppDir, "nips.csv")));
+
+        // A second run the same day sends nothing already sent.
+        File.Delete(uploaded);
+        app.Run("UploadInvoices");
+        Assert.False(File.Exists(uploaded));
     }
 
     [Fact]
