@@ -82,13 +82,12 @@ public static class SynologyClientExtensions
         var url = client.baseUrl + "webapi/entry.cgi?" + string.Join("&", queryParams
             .Select(kv => $"{kv.Key}={Uri.EscapeDataString(kv.Value)}"));
 
-        // The status code is not checked, so an error response body is copied into the stream like
-        // a file.
         var response = await client.GetAsync(url);
 
-        if(response.Content == null)
+        // An error response, e.g. for an expired token or a missing file, is not a file.
+        if(!response.IsSuccessStatusCode || response.Content == null)
         {
-            client.Logger.LogError("Failed to download file {FileName}. Content is null.", file.Name);
+            client.Logger.LogError("Failed to download file {FileName}. Status: {StatusCode}.", file.Name, response.StatusCode);
             return null;
         }
 

@@ -55,4 +55,20 @@ public class SynologyTests
         Assert.Equal(["Faktury", "Zrobione"], folders.Select(f => f.Name));
         Assert.Equal(stub.Id(Path.Combine(nas, "Faktury")), folders[0].File_Id);
     }
+
+    [Fact]
+    public async Task DownloadsNothingForAFileGoneFromTheServer()
+    {
+        using var app = new ProgramRun();
+        var nas = app.Folder("nas", ("Faktury/a.pdf", "first"));
+        var port = ProgramRun.FreePort();
+        using var stub = new SynologyStub(port, nas, "admin", "tajne");
+        using var client = new SynologyClient($"http://127.0.0.1:{port}/", NullLogger.Instance);
+        Assert.True(await client.Authenticate("admin", "tajne"));
+        var files = await client.SearchInvoices(stub.Id(Path.Combine(nas, "Faktury")), true, DateTime.MinValue);
+
+        File.Delete(Path.Combine(nas, "Faktury/a.pdf"));
+
+        Assert.Null(await client.DownloadFile(files.Single()));
+    }
 }
