@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.Json.Serialization;
 
 namespace Fakturator.Core
@@ -31,11 +32,12 @@ namespace Fakturator.Core
         public string LastCleanRun { get; set; }
 
         [JsonIgnore]
-        public DateTime LastPerformance { get { return DateTime.TryParse(this.LastCleanRun, out DateTime r) ? r : DateTime.Now - TimeSpan.FromDays(1); } 
+        public DateTime LastPerformance { get { return DateTime.TryParseExact(this.LastCleanRun, "dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime r) ? r : DateTime.Now - TimeSpan.FromDays(1); } 
             set
             { 
-                // Stored as day.month.year with 24-hour time and read back with DateTime.TryParse.
-                this.LastCleanRun = value.ToString("dd.MM.yyyy HH:mm:ss"); 
+                // Stored as day.month.year with 24-hour time and read back in the same format,
+                // whatever the current culture.
+                this.LastCleanRun = value.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture); 
             }
         }
     }

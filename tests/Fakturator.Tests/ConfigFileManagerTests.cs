@@ -27,6 +27,8 @@ public class ConfigFileManagerTests
 
         var reloaded = manager.LoadSources();
         Assert.Equal("01.02.2025 10:00:00", reloaded[0].LastCleanRun);
+        CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        Assert.Equal(new DateTime(2025, 2, 1, 10, 0, 0), reloaded[0].LastPerformance);
         Assert.Equal("u", ((SynologySettings)reloaded[0].Settings).userName);
         Assert.Equal(["faktura"], ((MailriderSettings)reloaded[1].Settings).subjectFilter);
         Assert.Equal("04.03.2026 05:06:07", reloaded[2].LastCleanRun);
