@@ -91,7 +91,7 @@ public sealed class ProgramRun : IDisposable
         var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         var root = testBin;
         while (!File.Exists(Path.Combine(root.FullName, "Fakturator.slnx"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "002_App", "bin", testBin.Parent!.Name, testBin.Name);
+        return Path.Combine(root.FullName, "App", "bin", testBin.Parent!.Name, testBin.Name);
     }
 
     public void Dispose() => Directory.Delete(Root, true);
