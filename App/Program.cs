@@ -17,9 +17,9 @@ public class Fakturator
     public static async Task Main(string[] args)
     {
         var fakturator = new Fakturator();
-        // A missing or unrecognised first argument falls back to value 0, ImportInvoices; parsing
-        // ignores case.
-        RunningMode runningMode = Enum.TryParse<RunningMode>(args.Length > 0 ? args[0] : string.Empty, true, out var mode) ? mode : 0;
+        // A missing or unrecognised first argument falls back to ImportInvoices; parsing ignores
+        // case.
+        RunningMode runningMode = Enum.TryParse<RunningMode>(args.Length > 0 ? args[0] : string.Empty, true, out var mode) ? mode : RunningMode.ImportInvoices;
         DateTime? fromDate = null, toDate = null;
 
         if (runningMode == RunningMode.ImportBetweenDates)

@@ -33,7 +33,7 @@ public class SaldeoNipValidator
             var company = _saldeoClient.Companies.FirstOrDefault(x => x.NIP == nipEntity.Nip);
             if (company is null)
             {
-                nipEntity.Status = "Nierozpoznany";
+                nipEntity.Status = NipEntity.Nierozpoznany;
             }
             else
             {

@@ -35,7 +35,7 @@ public class SaldeoService : IInvoiceTargetAdapter
             {
                 SourceTypeName = sourceType,
                 SourceIdentifier = sourceIdentifier,
-                Status = "Brak"
+                Status = NipEntity.Brak
             };
 
             // Added to both the in-memory list and the repository so later files from the same
@@ -59,7 +59,7 @@ public class SaldeoService : IInvoiceTargetAdapter
         if (company is null)
         {
             // Could not find a company with this NIP in Saldeo's settings.
-            nipEntity.Status = "Nierozpoznany";
+            nipEntity.Status = NipEntity.Nierozpoznany;
             // Persists the whole list, not only this entry, so other in-memory changes are written
             // too.
             _nipRepository.Save(nips);
