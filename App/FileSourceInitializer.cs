@@ -28,7 +28,7 @@ public static class FileSourceInitializer
         {
             // The callback lets a source persist changed settings; it saves the whole list,
             // including changes made by other sources.
-            var source = registry.Create(sc.Type, sc, () => UpdateConfigurations(), logger);
+            var source = registry.Create(sc.Type, sc, UpdateConfigurations, logger);
             source.Name = sc.Name;
             result.Add(source);
         }

@@ -170,7 +170,7 @@ public class InvoiceDownloader
             }
         }
 
-        return await Task.FromResult(true);
+        return true;
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ public class JsonSourceSettingsConverter : JsonConverter<ISourceConfiguration>
         // falls through to whichever reader that value maps to instead of failing.
         Enum.TryParse<ReaderType>(typeProp.GetString(), out var type);
 
-        ISourceConfiguration result = type switch
+        return type switch
         {
             ReaderType.Mail => JsonSerializer.Deserialize<MailriderConfiguration>(root, options)!,
             ReaderType.CommonDrive => JsonSerializer.Deserialize<CommonDriveConfiguration>(root, options)!,
@@ -68,15 +68,13 @@ public class JsonSourceSettingsConverter : JsonConverter<ISourceConfiguration>
             ReaderType.SynologyDrive => JsonSerializer.Deserialize<SynologyConfiguration>(root, options)!,
             _ => throw new NotSupportedException($"Unknown type '{type}'")
         };
-
-        return result;
     }
 
     public override void Write(Utf8JsonWriter writer, ISourceConfiguration value, JsonSerializerOptions options)
     {
         // Serializing as the runtime type writes the concrete configuration's own fields;
         // serializing as the interface would keep only the interface members.
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), options);
+        JsonSerializer.Serialize(writer, value, value.GetType(), options);
     }
 }
 
@@ -91,17 +89,15 @@ public class JsonTargetSettingsConverter : JsonConverter<ITargetConfiguration>
         // As with sources, an unparsable type becomes the enum default rather than an error.
         Enum.TryParse<TargetType>(typeProp.GetString(), out var type);
 
-        ITargetConfiguration result = type switch
+        return type switch
         {
             TargetType.Saldeo => JsonSerializer.Deserialize<SaldeoConfiguration>(root, options)!,
             _ => throw new NotSupportedException($"Unknown type '{type}'")
         };
-
-        return result;
     }
 
     public override void Write(Utf8JsonWriter writer, ITargetConfiguration value, JsonSerializerOptions options)
     {
-        JsonSerializer.Serialize(writer, (object)value, value.GetType(), options);
+        JsonSerializer.Serialize(writer, value, value.GetType(), options);
     }
 }

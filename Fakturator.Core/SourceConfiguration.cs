@@ -26,7 +26,7 @@ namespace Fakturator.Core
         /// <summary>
         /// Exposes the typed settings through the non-generic interface.
         /// </summary>
-        SourceSettings ISourceConfiguration.Settings => (SourceSettings)Settings;
+        SourceSettings ISourceConfiguration.Settings => Settings;
 
         public required ReaderType Type { get; set; }
         public string LastCleanRun { get; set; }

@@ -18,7 +18,7 @@ namespace Fakturator.Core
         /// <summary>
         /// Gives the typed settings to callers of the non-generic interface.
         /// </summary>
-        TargetSettings ITargetConfiguration.Settings => (TargetSettings)Settings;
+        TargetSettings ITargetConfiguration.Settings => Settings;
 
         public required TargetType Type { get; set; }
     }

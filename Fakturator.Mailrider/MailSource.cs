@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Fakturator.Mailrider
 {
-    public class MailSource() : InvoiceSourceBase
+    public class MailSource : InvoiceSourceBase
     {
         /// <summary>
         /// Settings must be MailriderSettings; any other type makes the cast throw here.

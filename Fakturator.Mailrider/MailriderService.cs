@@ -13,11 +13,8 @@ namespace Fakturator.Mailrider;
 /// Connects to IMAP once per Process call and streams each matching image or PDF part as an
 /// in-memory InvoiceFromSource.
 /// </summary>
-public class MailriderService(MailriderSettings Settings, ILogger logger) : InvoiceSourceService
+public class MailriderService(MailriderSettings settings, ILogger logger) : InvoiceSourceService
 {
-    private MailriderSettings settings = Settings;
-    private ILogger _logger = logger;
-
     /// <summary>
     /// Returns false instead of throwing, so Process yields nothing when the server cannot be
     /// reached or login fails.
@@ -30,7 +27,7 @@ public class MailriderService(MailriderSettings Settings, ILogger logger) : Invo
         }
         catch (Exception ex)
         {
-            _logger.LogError("Failed to connect to the mail server. Check your settings. {exception}", ex);
+            logger.LogError("Failed to connect to the mail server. Check your settings. {exception}", ex);
             return false;
         }
 
@@ -40,7 +37,7 @@ public class MailriderService(MailriderSettings Settings, ILogger logger) : Invo
         }
         catch (MailKit.Security.AuthenticationException)
         {
-            _logger.LogError("Authentication failed. Check username and password.");
+            logger.LogError("Authentication failed. Check username and password.");
             return false;
         }
         return true;

@@ -72,7 +72,6 @@ public class SaldeoService : IInvoiceTargetAdapter
 
         // Returns the service's upload result; HTTP failures from UploadFile propagate as
         // exceptions.
-        var success = await _saldeoClient.UploadFile(file, company);
-        return success;
+        return await _saldeoClient.UploadFile(file, company);
     }
 }
