@@ -79,7 +79,7 @@ public class SynologyClient : HttpClient
     public async Task<bool> Authenticate(string username, string password)
     {
 
-        var initalResponse = await PostAsync(
+        var initialResponse = await PostAsync(
             this.baseUrl + "webapi/encryption.cgi",
             new FormUrlEncodedContent(new Dictionary<string, string>
             {
@@ -89,13 +89,13 @@ public class SynologyClient : HttpClient
                 {"version", "1"}
             })
         );
-        if(!initalResponse.IsSuccessStatusCode)
+        if(!initialResponse.IsSuccessStatusCode)
         {
             Logger.LogError("Could not get the encryption details from Synology Drive.");
             return false;
         }
 
-        var encryptionDetails = JsonSerializer.Deserialize<EncryptionResponse>(initalResponse.Content.ReadAsStringAsync().Result, JsonSerializerOptions.Web);
+        var encryptionDetails = JsonSerializer.Deserialize<EncryptionResponse>(initialResponse.Content.ReadAsStringAsync().Result, JsonSerializerOptions.Web);
 
         if(encryptionDetails == null)
         {
@@ -118,7 +118,7 @@ public class SynologyClient : HttpClient
         );
 
 
-        var logineResponse = await this.PostAsync(
+        var loginHttpResponse = await this.PostAsync(
             this.baseUrl + "webman/login.cgi?enable_syno_token=yes",
             new FormUrlEncodedContent(new Dictionary<string, string> {
                 {"OTPCode", ""},
@@ -129,13 +129,13 @@ public class SynologyClient : HttpClient
             })
         );
 
-        if(!logineResponse.IsSuccessStatusCode)
+        if(!loginHttpResponse.IsSuccessStatusCode)
         {
             Logger.LogError("Could not login to Synology Drive due to either network or API error.");
             return false;
         }
 
-        var loginResponse = JsonSerializer.Deserialize<LoginResponse>(logineResponse.Content.ReadAsStringAsync().Result, JsonSerializerOptions.Web);
+        var loginResponse = JsonSerializer.Deserialize<LoginResponse>(loginHttpResponse.Content.ReadAsStringAsync().Result, JsonSerializerOptions.Web);
 
         if (loginResponse == null)
         {

@@ -31,7 +31,7 @@ public static class SynologyClientExtensions
     {
         // String values are sent JSON-quoted because the search API parses them as JSON; limit,
         // offset and the flag are bare.
-        var shortParams = new Dictionary<string, string>
+        var request = new Dictionary<string, string>
         {
             {"keyword",       "\".pdf\""},
             {"location",      "\"custom\""},
@@ -51,13 +51,13 @@ public static class SynologyClientExtensions
         // DateTimeOffset. A missing endDate means "now".
         if(!ignoreDate)
         {
-            shortParams["start_date"] = new DateTimeOffset(startDate).ToUnixTimeSeconds().ToString();
-            shortParams["end_date"] = new DateTimeOffset(endDate ?? DateTime.Now).ToUnixTimeSeconds().ToString();
-            shortParams["time"] = "\"created_time\"";
+            request["start_date"] = new DateTimeOffset(startDate).ToUnixTimeSeconds().ToString();
+            request["end_date"] = new DateTimeOffset(endDate ?? DateTime.Now).ToUnixTimeSeconds().ToString();
+            request["time"] = "\"created_time\"";
         }
 
 
-        var response = await client.SynoCall<SearchResultResponse>(shortParams);
+        var response = await client.SynoCall<SearchResultResponse>(request);
 
         // Data is nullable here, so a reply without a data object throws NullReferenceException.
         return response.Data.Items;

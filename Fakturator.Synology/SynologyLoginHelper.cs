@@ -11,7 +11,7 @@ using Org.BouncyCastle.Security;
 
 namespace Fakturator.Synology;
 
-public abstract class SynologyLoginHelper
+public static class SynologyLoginHelper
 {
     static readonly char[] Charset =
         "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ~!@#$%^&*()_+-/".ToCharArray();
@@ -31,10 +31,10 @@ public abstract class SynologyLoginHelper
     )
     {
         // rsa random key
-        string n3 = GenRandomKey(501);
+        string passphrase = GenRandomKey(501);
 
-        // RSA-encrypt n3 to server public key
-        string rsaCipherB64 = RsaEncryptHex(publicKeyHex, n3);
+        // RSA-encrypt the passphrase to server public key
+        string rsaCipherB64 = RsaEncryptHex(publicKeyHex, passphrase);
 
         // Compute time diff
         int timeDiff     = serverTime - clientTime;
@@ -51,14 +51,14 @@ public abstract class SynologyLoginHelper
             ["rememberme"]= "0",
             ["timezone"]  = timezone
         };
-        string plaintexts = BuildUrlEncoded(plainFields);
+        string plaintext = BuildUrlEncoded(plainFields);
 
         // AES-256-CBC encrypt with OpenSSL “Salted__” format
-        string n6 = EncryptOpenSSLStyle(plaintexts, n3);
+        string aesCipherB64 = EncryptOpenSSLStyle(plaintext, passphrase);
 
         string json = JsonSerializer.Serialize(new Dictionary<string,string> {
             ["rsa"] = rsaCipherB64,
-            ["aes"] = n6
+            ["aes"] = aesCipherB64
         });
 
         return Regex.Unescape(json);
