@@ -106,7 +106,7 @@ public partial class SaldeoClient
     }
 
     /// The parameters are signed as the md5sum of the parameters sorted by key and joined as key=value pairs, with the API secret appended and the whole string url encoded.
-    /// When a "command" parameter is provided, it gets MoronicEncoded before signing.
+    /// When a "command" parameter is provided, it gets gzip-compressed and base64-encoded before signing.
     /// 1) join all parameters in alphabetical order of their keys
     ///
     /// 2) append the API secret to the end of the string
@@ -126,12 +126,12 @@ public partial class SaldeoClient
             parameters["req_id"] = Guid.NewGuid().ToString();
         }
 
-        /// When a "command" parameter is provided, it gets MoronicEncoded.
+        /// When a "command" parameter is provided, it gets gzip-compressed and base64-encoded.
         if (parameters.TryGetValue("command", out var commandValue))
         {
             // The command is signed in its encoded form, so the server sees the same bytes that
             // were hashed.
-            parameters["command"] = await MoronicEncode(commandValue + "\r\n");
+            parameters["command"] = await GzipBase64Encode(commandValue + "\r\n");
         }
 
         // Username is set after the command step but before sorting, so it is part of the
@@ -178,15 +178,15 @@ public partial class SaldeoClient
         }).ToList();
     }
 
-    private static async Task<string> MoronicEncode(string text)
+    private static async Task<string> GzipBase64Encode(string text)
     {
         await using var stream = new MemoryStream(Encoding.UTF8.GetBytes(text));
         // The stream is already at position 0 after construction; seeking is harmless.
         stream.Seek(0, SeekOrigin.Begin);
-        return await MoronicEncode(stream);
+        return await GzipBase64Encode(stream);
     }
 
-    private static async Task<string> MoronicEncode(MemoryStream stream)
+    private static async Task<string> GzipBase64Encode(MemoryStream stream)
     {
         await using var output = new MemoryStream();
         // leaveOpen keeps output usable after the gzip stream is disposed; disposal flushes the
@@ -199,7 +199,7 @@ public partial class SaldeoClient
         return Convert.ToBase64String(output.ToArray());
     }
 
-    private static async Task<string> MoronicDecode(string text)
+    private static async Task<string> GzipBase64Decode(string text)
     {
         var bytes = Convert.FromBase64String(text);
         await using var stream = new MemoryStream(bytes);
@@ -227,7 +227,7 @@ public partial class SaldeoClient
         {
             await fileStream.CopyToAsync(fileMemoryStream);
             fileMemoryStream.Seek(0, SeekOrigin.Begin);
-            encodedFile = await MoronicEncode(fileMemoryStream);
+            encodedFile = await GzipBase64Encode(fileMemoryStream);
         }
 
         var request = new Models.XMLAddDocumentRequest([

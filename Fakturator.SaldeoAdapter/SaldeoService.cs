@@ -23,7 +23,7 @@ public class SaldeoService : IInvoiceTargetAdapter
 
     public async Task<bool> Process(FileSystemInfo file, List<NipEntity> nips)
     {
-        var (sourceType, sourceIdentifier, year) = InvoiceFileNameFormatter.ParseFileName(file.Name);
+        var (sourceType, sourceIdentifier, _) = InvoiceFileNameFormatter.ParseFileName(file.Name);
         var nipEntity = nips.FirstOrDefault(x =>
             x.SourceTypeName == sourceType && string.Compare(x.SourceIdentifier, sourceIdentifier, StringComparison.InvariantCultureIgnoreCase) == 0);
 
