@@ -43,9 +43,9 @@ public static class FileSourceInitializer
             {
                 await configManager.Save(sourceConfigurations);
             }
-            catch (Exception argument)
+            catch (Exception ex)
             {
-                logger.LogError(argument, "Failed to update source configurations");
+                logger.LogError(ex, "Failed to update source configurations");
             }
         }
     }

@@ -122,8 +122,8 @@ public class Fakturator
                 throw new ArgumentOutOfRangeException(nameof(runningMode), runningMode, "Unknown running mode.");
         }
 
-        var result = DateTime.Now - startProgramDate;
-        logger.LogInformation("Czas działania aplikacji: {RunningTime}", result);
+        var runningTime = DateTime.Now - startProgramDate;
+        logger.LogInformation("Czas działania aplikacji: {RunningTime}", runningTime);
 
         return true;
     }

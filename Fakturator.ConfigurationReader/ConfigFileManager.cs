@@ -17,7 +17,7 @@ public class ConfigFileManager(string appDirectory, CultureInfo culture, ILogger
         WriteIndented = true,
         Converters =
         {
-            new JsonSourceSettingsConverter(), new JsonTargetSettingsConverter(),
+            new JsonSourceConfigurationConverter(), new JsonTargetConfigurationConverter(),
             new JsonDateTimeConverter(culture), new JsonStringEnumConverter()
         }
     };

@@ -24,7 +24,7 @@ public class JsonDateTimeConverter(CultureInfo culture) : JsonConverter<DateTime
     }
 }
 
-public class JsonSourceSettingsConverter : JsonConverter<ISourceConfiguration>
+public class JsonSourceConfigurationConverter : JsonConverter<ISourceConfiguration>
 {
     /// <summary>
     /// Names of properties marked required on the blueprint type, collected once per converter so
@@ -78,7 +78,7 @@ public class JsonSourceSettingsConverter : JsonConverter<ISourceConfiguration>
     }
 }
 
-public class JsonTargetSettingsConverter : JsonConverter<ITargetConfiguration>
+public class JsonTargetConfigurationConverter : JsonConverter<ITargetConfiguration>
 {
     public override ITargetConfiguration Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
